@@ -14,7 +14,6 @@ using Mono.Cecil.Cil;
 using Celeste;
 using static Celeste.GFX;
 using Celeste.Mod.CelesteNet.Client;
-using Celeste.Mod.AvaliSkin.Utils;
 using Celeste.Mod.CelesteNet.DataTypes;
 
 namespace Celeste.Mod.AvaliSkin {
@@ -32,9 +31,9 @@ namespace Celeste.Mod.AvaliSkin {
             DashColorMode = Settings.DashColorModeOpt,
             DashColors = (Settings.DashColorModeOpt == AvaliSkinSettings.DashColorMode.ManualPreset)
                 ? Settings.DashPreset.Select((AvaliSkinSettings.ColorChoice color) => ColorUtil.SettingToColor(color)).ToList() : (Settings.DashRGBColor),
-            LightBody = (Settings.BodyColorModeOpt == AvaliSkinSettings.BodyColorMode.Preset)
+            LightBody = (Settings.BodyColorModeOpt == AvaliSkinSettings.ColorMode.ManualPreset)
                 ? ColorUtil.SettingToColor(Settings.LightBodyPreset) : (Settings.LightBodyRGBColor),
-            DarkBody = (Settings.BodyColorModeOpt == AvaliSkinSettings.BodyColorMode.Preset)
+            DarkBody = (Settings.BodyColorModeOpt == AvaliSkinSettings.ColorMode.ManualPreset)
                 ? ColorUtil.SettingToColor(Settings.DarkBodyPreset) : (Settings.DarkBodyRGBColor)
             };
 
@@ -170,7 +169,7 @@ namespace Celeste.Mod.AvaliSkin {
                 string spriteAnim = sprite.CurrentAnimationID;
                 int spriteAnimIndex = sprite.CurrentAnimationFrame;
 
-                SpriteBank.CreateOn(sprite, id);
+                GFX.SpriteBank.CreateOn(sprite, id);
                 sprite.Position = spritePos;
                 sprite.SetColor(spriteColor);
 
@@ -465,7 +464,7 @@ namespace Celeste.Mod.AvaliSkin {
         /// DASH COLOR
         /// Change trail color
         private Color onPlayerGetTrailColor(On.Celeste.Player.orig_GetCurrentTrailColor orig, Player self) {
-            if (PlayerConfig.IsEnabled(self) && (PlayerConfig.DashColorMode != AvaliSkinSettings.DashColorMode.Default))
+            if (PlayerConfig.IsEnabled(self) && (PlayerConfig.DashColorMode != AvaliSkinSettings.DashColorMode.ExternalDash))
                 return PlayerConfig.GetColor(self);
 
             return orig.Invoke(self);
@@ -475,7 +474,7 @@ namespace Celeste.Mod.AvaliSkin {
         private void onPlayerUpdateHair(On.Celeste.Player.orig_UpdateHair orig, Player self, bool applyGravity) {
             orig.Invoke(self, applyGravity);
 
-            if (PlayerConfig.IsEnabled(self) && (PlayerConfig.DashColorMode != AvaliSkinSettings.DashColorMode.Default)) {
+            if (PlayerConfig.IsEnabled(self) && (PlayerConfig.DashColorMode != AvaliSkinSettings.DashColorMode.ExternalDash)) {
                 self.Hair.Color = PlayerConfig.GetColor(self);
             }
         }
@@ -485,7 +484,7 @@ namespace Celeste.Mod.AvaliSkin {
             // The three static dash particle types are swapped for tinted copies only while the
             // original DashUpdate runs, so dust spawned inside it uses the dash colour and every
             // other caller still sees the stock types.
-            if (!(PlayerConfig.IsEnabled(self)) || PlayerConfig.DashColorMode == AvaliSkinSettings.DashColorMode.Default)
+            if (!(PlayerConfig.IsEnabled(self)) || PlayerConfig.DashColorMode == AvaliSkinSettings.DashColorMode.ExternalDash)
                 return orig.Invoke(self);
 
             var trickColor = PlayerConfig.GetColor(self);
@@ -523,7 +522,7 @@ namespace Celeste.Mod.AvaliSkin {
             // changing the setting affects only objects created after that.
             if (Settings.Enabled) {
                 self.Remove(self.Sprite);
-                self.Add(self.Sprite = SpriteBank.Create("payphone_avali"));
+                self.Add(self.Sprite = GFX.SpriteBank.Create("payphone_avali"));
                 self.Sprite.Play("idle");
             }
         }
@@ -535,7 +534,7 @@ namespace Celeste.Mod.AvaliSkin {
                 var selfData = new DynamicData(self);
                 Sprite sprite = selfData.Get<Sprite>("sprite");
 
-                SpriteBank.CreateOn(sprite, "lookout_avali");
+                GFX.SpriteBank.CreateOn(sprite, "lookout_avali");
             }
         }
 

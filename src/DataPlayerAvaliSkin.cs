@@ -89,7 +89,7 @@ namespace Celeste.Mod.AvaliSkin
             // to have it, or the sender enabled it and local sync includes receiving.
             return Settings.EnableCelesteNet && 
                 (Enabled && 
-                    (Settings.CelesteNetSync == AvaliSkinSettings.SendReceive.ReceiveOnly ||
+                    (Settings.CelesteNetSync == AvaliSkinSettings.SendReceive.SendReceive ||
                      Settings.CelesteNetSync == AvaliSkinSettings.SendReceive.Receive) ||
                  Settings.CelesteNetEveryoneHasSkin);
         }
