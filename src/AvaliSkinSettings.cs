@@ -332,11 +332,11 @@ namespace Celeste.Mod.AvaliSkin {
             PresetBodyColorItems.Clear();
             BodyColorSubmenuItem = new TextMenuExt.OptionSubMenu(Misc.DialogOrKey("AVALI_SKIN_BODY"));
 
-            var red = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_RED"), 0, 255, (int)LightBodyRGBColor.R).Change((c) => LightBodyRGBColor = new Color((byte)(c), LightBodyRGBColor.G, LightBodyRGBColor.B));
-            var green = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_GREEN"), 0, 255, (int)LightBodyRGBColor.G).Change((c) => LightBodyRGBColor = new Color(LightBodyRGBColor.R, (byte)(c), LightBodyRGBColor.B));
-            var blue = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_BLUE"), 0, 255, (int)LightBodyRGBColor.B).Change((c) => LightBodyRGBColor = new Color(LightBodyRGBColor.R, LightBodyRGBColor.G, (byte)(c)));
+            var red = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_RED"), 0, 255, (int)LightBodyRGBColor.R).Change((c) => { LightBodyRGBColor = new Color((byte)(c), LightBodyRGBColor.G, LightBodyRGBColor.B); updateOptions(); });
+            var green = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_GREEN"), 0, 255, (int)LightBodyRGBColor.G).Change((c) => { LightBodyRGBColor = new Color(LightBodyRGBColor.R, (byte)(c), LightBodyRGBColor.B); updateOptions(); });
+            var blue = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_BLUE"), 0, 255, (int)LightBodyRGBColor.B).Change((c) => { LightBodyRGBColor = new Color(LightBodyRGBColor.R, LightBodyRGBColor.G, (byte)(c)); updateOptions(); });
             var color = new TextMenuExt.EnumSlider<ColorChoice>(Misc.DialogOrKey("AVALI_SKIN_COLOR"), LightBodyPreset)
-                .Change((ColorChoice c) => LightBodyPreset = c);
+                .Change((ColorChoice c) => { LightBodyPreset = c; updateOptions(); });
 
             BodyColorSubmenuItem.Add(Misc.DialogOrKey("AVALI_SKIN_LIGHTBODY"), new List<TextMenu.Item>() {
                 red, green, blue, color
@@ -346,8 +346,8 @@ namespace Celeste.Mod.AvaliSkin {
             RGBBodyColorItems.Add(blue);
             PresetBodyColorItems.Add(color);
 
-            // Unlike the light body sliders, dark body changes call updateOptions, which also
-            // resends the skin over CelesteNet when it is loaded.
+            // Light and dark body changes call updateOptions, which also resends the skin over
+            // CelesteNet when it is loaded.
             red = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_RED"), 0, 255, (int)DarkBodyRGBColor.R).Change((c) => { DarkBodyRGBColor = new Color((byte)(c), DarkBodyRGBColor.G, DarkBodyRGBColor.B); updateOptions(); });
             green = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_GREEN"), 0, 255, (int)DarkBodyRGBColor.G).Change((c) => { DarkBodyRGBColor = new Color(DarkBodyRGBColor.R, (byte)(c), DarkBodyRGBColor.B); updateOptions(); });
             blue = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_BLUE"), 0, 255, (int)DarkBodyRGBColor.B).Change((c) => { DarkBodyRGBColor = new Color(DarkBodyRGBColor.R, DarkBodyRGBColor.G, (byte)(c)); updateOptions(); });
