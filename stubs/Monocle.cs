@@ -16,6 +16,7 @@ namespace Monocle {
 
         public Engine() {
             Instance = this;
+            Scene = null;
             Graphics = new GraphicsDeviceManager(this);
             Draw.SpriteBatch = new SpriteBatch();
         }
