@@ -20,8 +20,6 @@ namespace Celeste.Mod {
         public string Name;
         public Version Version;
         public string DLL;
-        public List<EverestModuleMetadata> Dependencies = new List<EverestModuleMetadata>();
-        public List<EverestModuleMetadata> OptionalDependencies = new List<EverestModuleMetadata>();
     }
 
     public abstract class EverestModuleSettings { }
@@ -39,7 +37,6 @@ namespace Celeste.Mod {
     public class SettingIgnoreAttribute : Attribute { }
 
     public class ModAsset {
-        public string PathVirtual;
         public byte[] Data;
     }
 
@@ -125,7 +122,7 @@ namespace Celeste.Mod {
             public static ModAsset Get(string path, bool forceLoad = false) {
                 foreach (string dir in Mods)
                     if (File.Exists(Path.Combine(dir, path)))
-                        return new ModAsset { PathVirtual = path, Data = File.ReadAllBytes(Path.Combine(dir, path)) };
+                        return new ModAsset { Data = File.ReadAllBytes(Path.Combine(dir, path)) };
                 return null;
             }
         }
