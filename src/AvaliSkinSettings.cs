@@ -274,9 +274,9 @@ namespace Celeste.Mod.AvaliSkin {
                 // rebuilt from the other two current channels, e.g. red slider at 200 on
                 // (10,20,30) stores (200,20,30). The slider range 0 to 255 keeps the byte cast
                 // from wrapping.
-                var red = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_RED"), 0, 255, (int)DashRGBColor[i].R).Change((c) => DashRGBColor[i] = new Color((byte)(c), DashRGBColor[i].G, DashRGBColor[i].B));
-                var green = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_GREEN"), 0, 255, (int)DashRGBColor[i].G).Change((c) => DashRGBColor[i] = new Color(DashRGBColor[i].R, (byte)(c), DashRGBColor[i].B));
-                var blue = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_BLUE"), 0, 255, (int)DashRGBColor[i].B).Change((c) => DashRGBColor[i] = new Color(DashRGBColor[i].R, DashRGBColor[i].G, (byte)(c)));
+                var red = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_RED"), 0, 255, DashRGBColor[i].R).Change((c) => DashRGBColor[i] = new Color((byte)(c), DashRGBColor[i].G, DashRGBColor[i].B));
+                var green = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_GREEN"), 0, 255, DashRGBColor[i].G).Change((c) => DashRGBColor[i] = new Color(DashRGBColor[i].R, (byte)(c), DashRGBColor[i].B));
+                var blue = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_BLUE"), 0, 255, DashRGBColor[i].B).Change((c) => DashRGBColor[i] = new Color(DashRGBColor[i].R, DashRGBColor[i].G, (byte)(c)));
                 var color = new TextMenuExt.EnumSlider<ColorChoice>(Misc.DialogOrKey("AVALI_SKIN_COLOR"), DashPreset[i])
                     .Change((ColorChoice c) => DashPreset[i] = c);
                 // Groups are labelled AVALI_SKIN_DASH0, AVALI_SKIN_DASH1 and so on, one dialog key
@@ -332,9 +332,9 @@ namespace Celeste.Mod.AvaliSkin {
             PresetBodyColorItems.Clear();
             BodyColorSubmenuItem = new TextMenuExt.OptionSubMenu(Misc.DialogOrKey("AVALI_SKIN_BODY"));
 
-            var red = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_RED"), 0, 255, (int)LightBodyRGBColor.R).Change((c) => { LightBodyRGBColor = new Color((byte)(c), LightBodyRGBColor.G, LightBodyRGBColor.B); updateOptions(); });
-            var green = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_GREEN"), 0, 255, (int)LightBodyRGBColor.G).Change((c) => { LightBodyRGBColor = new Color(LightBodyRGBColor.R, (byte)(c), LightBodyRGBColor.B); updateOptions(); });
-            var blue = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_BLUE"), 0, 255, (int)LightBodyRGBColor.B).Change((c) => { LightBodyRGBColor = new Color(LightBodyRGBColor.R, LightBodyRGBColor.G, (byte)(c)); updateOptions(); });
+            var red = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_RED"), 0, 255, LightBodyRGBColor.R).Change((c) => { LightBodyRGBColor = new Color((byte)(c), LightBodyRGBColor.G, LightBodyRGBColor.B); updateOptions(); });
+            var green = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_GREEN"), 0, 255, LightBodyRGBColor.G).Change((c) => { LightBodyRGBColor = new Color(LightBodyRGBColor.R, (byte)(c), LightBodyRGBColor.B); updateOptions(); });
+            var blue = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_BLUE"), 0, 255, LightBodyRGBColor.B).Change((c) => { LightBodyRGBColor = new Color(LightBodyRGBColor.R, LightBodyRGBColor.G, (byte)(c)); updateOptions(); });
             var color = new TextMenuExt.EnumSlider<ColorChoice>(Misc.DialogOrKey("AVALI_SKIN_COLOR"), LightBodyPreset)
                 .Change((ColorChoice c) => { LightBodyPreset = c; updateOptions(); });
 
@@ -348,9 +348,9 @@ namespace Celeste.Mod.AvaliSkin {
 
             // Light and dark body changes call updateOptions, which also resends the skin over
             // CelesteNet when it is loaded.
-            red = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_RED"), 0, 255, (int)DarkBodyRGBColor.R).Change((c) => { DarkBodyRGBColor = new Color((byte)(c), DarkBodyRGBColor.G, DarkBodyRGBColor.B); updateOptions(); });
-            green = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_GREEN"), 0, 255, (int)DarkBodyRGBColor.G).Change((c) => { DarkBodyRGBColor = new Color(DarkBodyRGBColor.R, (byte)(c), DarkBodyRGBColor.B); updateOptions(); });
-            blue = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_BLUE"), 0, 255, (int)DarkBodyRGBColor.B).Change((c) => { DarkBodyRGBColor = new Color(DarkBodyRGBColor.R, DarkBodyRGBColor.G, (byte)(c)); updateOptions(); });
+            red = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_RED"), 0, 255, DarkBodyRGBColor.R).Change((c) => { DarkBodyRGBColor = new Color((byte)(c), DarkBodyRGBColor.G, DarkBodyRGBColor.B); updateOptions(); });
+            green = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_GREEN"), 0, 255, DarkBodyRGBColor.G).Change((c) => { DarkBodyRGBColor = new Color(DarkBodyRGBColor.R, (byte)(c), DarkBodyRGBColor.B); updateOptions(); });
+            blue = new TextMenuExt.IntSlider(Misc.DialogOrKey("AVALI_SKIN_BLUE"), 0, 255, DarkBodyRGBColor.B).Change((c) => { DarkBodyRGBColor = new Color(DarkBodyRGBColor.R, DarkBodyRGBColor.G, (byte)(c)); updateOptions(); });
             color = new TextMenuExt.EnumSlider<ColorChoice>(Misc.DialogOrKey("AVALI_SKIN_COLOR"), DarkBodyPreset)
                 .Change((ColorChoice c) => { DarkBodyPreset = c; updateOptions(); } );
 
