@@ -231,8 +231,7 @@ namespace Celeste.Mod.AvaliSkin {
             if (sprite.Scene != null && PlayerConfig.IsEnabled(self)) {
                 trySpriteSwap(sprite, true);
                 var config = PlayerConfig;
-                Color dc = config.GetColor(self);
-                spriteRecolor(dc, config.LightBody, config.DarkBody);
+                spriteRecolor(config.GetColor(self), config.LightBody, config.DarkBody);
 
                 // The batch is ended and restarted with the recolour effect, so only this draw
                 // call goes through the shader. It is then restarted without an effect, using the
@@ -283,8 +282,7 @@ namespace Celeste.Mod.AvaliSkin {
                 if (self.Entity == null || !(self.Entity is Player || self.Entity is PlayerDeadBody)) {
                     if (PlayerConfig.IsEnabled(player)) {
                         trySpriteSwap(self, true);
-                        Color dc = PlayerConfig.GetColor(player);
-                        spriteRecolor(dc, PlayerConfig.LightBody, PlayerConfig.DarkBody);
+                        spriteRecolor(PlayerConfig.GetColor(player), PlayerConfig.LightBody, PlayerConfig.DarkBody);
 
                         Draw.SpriteBatch.End();
                         Draw.SpriteBatch.Begin(
@@ -455,8 +453,7 @@ namespace Celeste.Mod.AvaliSkin {
         /// </summary>
         private static string ReplaceDeathParticle(string deathParticle) {
             if (PlayerConfig.Enabled) {
-                string newParticle = "characters/Avali/death_particle";
-                return newParticle;
+                return "characters/Avali/death_particle";
             }
             else return deathParticle;
         }

@@ -48,8 +48,7 @@ namespace Celeste.Mod.AvaliSkin {
             Logger.Log(LogLevel.Info, "AvaliSkin", "Sending updated DataPlayerAvaliSkin!");
 
             // convert AvaliSkinModule.PlayerConfig into the object to actually send
-            AvaliConfig data = AvaliSkinModule.PlayerConfig;
-            Ctx.Client.Send(new DataPlayerAvaliSkin(Ctx.Client.PlayerInfo, data));
+            Ctx.Client.Send(new DataPlayerAvaliSkin(Ctx.Client.PlayerInfo, AvaliSkinModule.PlayerConfig));
         }
     }
 
